@@ -340,11 +340,15 @@ namespace norbeza
         {
             if (ti.is_balloon)
                 ti.ni.Visible = true;
+            ti.ni.ContextMenuStrip.Close();     // Mono shows it on a right click before MouseUp
             ti.ni.ContextMenuStrip = Program.create_menu();
             if (end_notification(ti, is_left))
             {
                 MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
-                mi.Invoke(ti.ni, null);
+                if (mi == null)     // Mono
+                    ti.ni.ContextMenuStrip.Show(Cursor.Position);
+                else
+                    mi.Invoke(ti.ni, null);
             }
         }
         private void check_icon(tray_icon ti)

@@ -303,7 +303,7 @@ namespace norbeza
                     return;
                 }
             }
-            string sid = System.Security.Principal.WindowsIdentity.GetCurrent().Owner.ToString();
+            string sid = Environment.OSVersion.Platform == PlatformID.Unix ? Environment.UserName : System.Security.Principal.WindowsIdentity.GetCurrent().Owner.ToString();
             load_mtx = new Mutex(false, "Global\\pelbeFen Notifier loaded for " + sid);
             if(!load_mtx.WaitOne(0)) {
                 return;
@@ -330,13 +330,13 @@ namespace norbeza
             Thread td1 = new Thread(unload_wait_proc);
             td1.Start();
 
-            foreach(notifier n in nq.notifiers)
-                n.start();
-
             form = new Form1();
             form.FormClosing += delegate(Object o, FormClosingEventArgs e) {
                 on_closing();
             };
+
+            foreach(notifier n in nq.notifiers)
+                n.start();
             log("run");
             Application.Run(form);
             on_closing();
@@ -369,8 +369,8 @@ namespace norbeza
         }
 
         public static string add_bslash(string s) {
-            if(!s.EndsWith("\\"))
-                return s + "\\";
+            if(!s.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                return s + Path.DirectorySeparatorChar;
             return s;
         }
 
@@ -677,7 +677,10 @@ namespace norbeza
 
         public static void open_url(string u) {
             if(!Program.is_process_elevated()) {
-                Process.Start(u);
+                if(Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start("xdg-open", u);   // Mono's shell execute of a URL fails
+                else
+                    Process.Start(u);
             } else {
                 // if the notifier was elevated to root, the browser will also be started as root, which is bad
                 // so let's lower the privilege on this special case
@@ -744,7 +747,9 @@ namespace norbeza
             Type t = typeof(NotifyIcon);
             const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
             t.GetField("text", hidden).SetValue(ni, text);
-            if ((bool)t.GetField("added", hidden).GetValue(ni)) {
+            if (t.GetField("added", hidden) == null) {     // Mono
+                t.GetMethod("UpdateSystray", hidden).Invoke(ni, null);
+            } else if ((bool)t.GetField("added", hidden).GetValue(ni)) {
                 t.GetMethod("UpdateIcon", hidden).Invoke(ni, new object[] { true });
             }
         }
