@@ -189,7 +189,7 @@ namespace norbeza
             try {
                 EventWaitHandle ewh = new EventWaitHandle(false, EventResetMode.ManualReset, evt_name);
                 ewh.WaitOne();
-                Application.Exit();
+                form.Invoke(new MethodInvoker(Application.Exit));    // on the form's thread: Mono's tray icons go only there
             } catch(Exception e) {
                 string s = "unload_wait_proc: " + e.Message + "\n" + e.StackTrace;
                 log(s);
