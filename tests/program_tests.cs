@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -10,6 +11,34 @@ namespace norbeza
 {
     public class program_tests
     {
+        [Fact]
+        public void start_logs_and_checks_at_once()
+        {
+            using (var feed = new feed_server()) {
+                feed.feeds["/f"] = helpers.rss("Feed", "a");
+                helpers.clean();
+                new rss_notifier(null).add_feed(feed.url + "f");     // the program's rss_notifier loads it at start
+                string trace = Program.get_appdata_path() + "trace.txt";
+                File.WriteAllText(trace, "");
+                var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pelbeFenNotifier.exe") + "\"");
+                psi.UseShellExecute = false;
+                psi.RedirectStandardError = true;
+                var p = Process.Start(psi);
+                try {
+                    string log = "";
+                    for (DateTime end = DateTime.Now.AddSeconds(30); !log.Contains("New RSS msg") && !p.HasExited && DateTime.Now < end; log = File.ReadAllText(trace))
+                        Thread.Sleep(100);
+                    Assert.False(p.HasExited, "exited: " + log + (p.HasExited ? p.StandardError.ReadToEnd() : ""));
+                    Assert.Contains("startup", log);
+                    Assert.Contains("run", log);
+                    Assert.Contains("New RSS msg", log);     // the form is there before the first check
+                } finally {
+                    if (!p.HasExited)
+                        p.Kill();
+                }
+            }
+        }
+
         [Fact]
         public void a_notifier_does_not_check_while_silenced()
         {
