@@ -113,5 +113,26 @@ namespace norbeza
             Assert.Equal(new[] { "Could connect to mail server 127.0.0.1" }, add(new[] { "127.0.0.1:1", "carol", "secret" }));
             Assert.Single(mn.ud);
         }
+
+        [Fact]
+        public void start_mail_client_runs_the_registered_quoted_command_with_its_arguments()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "mail client"), script = Path.Combine(dir, "client.sh"), got = Path.Combine(dir, "args");
+            Directory.CreateDirectory(dir);
+            File.Delete(got);
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > '" + got + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x '" + script + "'").WaitForExit();
+            // tests/run points MONO_REGISTRY_PATH (LocalMachine) at its scratch folder
+            using (var rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Clients\\Mail"))
+                rk.SetValue(null, "Test Mail");
+            using (var rk = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Clients\\Mail\\Test Mail\\shell\\open\\command"))
+                rk.SetValue(null, "\"" + script + "\" -inbox");
+            var cm = new System.Windows.Forms.ContextMenuStrip();
+            new mail_notifier(helpers.setup()).do_build_menu(ref cm);
+
+            helpers.find(cm.Items, "Start Test Mail").PerformClick();
+            helpers.pump_until(() => File.Exists(got) && new FileInfo(got).Length > 0);
+            Assert.Equal("-inbox\n", File.ReadAllText(got));
+        }
     }
 }

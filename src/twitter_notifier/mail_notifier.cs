@@ -764,7 +764,7 @@ namespace norbeza
                     }
                 }
                 // c = program, txt = arguments
-                Process.Start(c, txt);
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? c.Trim('"') : c, txt);   // Mono takes no quoted name
             }
             catch (Exception e) {
                 Program.log("start mail app: " + e.Message);
