@@ -68,14 +68,17 @@ namespace norbeza
                   idle.Set();
               }
           }
-          thread_stopped.Set();
-          idle.Set();
         }
         catch (Exception e)
         {
             string msg = name() + " worker thread exception:\n" + e.Message + "\n" + e.StackTrace;
             Program.log(msg);
             MessageBox.Show(msg, "Notifier");
+        }
+        finally
+        {
+          thread_stopped.Set();
+          idle.Set();
         }
     }
 

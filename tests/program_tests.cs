@@ -60,6 +60,28 @@ namespace norbeza
             }
         }
 
+        class failing_feeds : rss_notifier
+        {
+            public volatile bool ran;
+            public failing_feeds(notify_queue nq) : base(nq) { }
+            public override void check() { ran = true; throw new InvalidOperationException("broken check"); }
+        }
+
+        [Fact]
+        public void a_check_that_throws_is_shown_and_the_menu_and_stop_still_work()
+        {
+            var n = new failing_feeds(helpers.setup());
+            Func<bool> busy = () => {
+                var cm = new ContextMenuStrip();
+                n.build_menu(ref cm);
+                return helpers.find(cm.Items, "RSS: update in progress") != null;
+            };
+            var shown = helpers.answer_dialogs(() => { n.start(); helpers.pump_until(() => n.ran && !busy()); });
+            Assert.Contains("broken check", shown[0]);
+            Assert.False(busy());
+            n.stop();     // returns: the worker has said it stopped
+        }
+
         static notify_queue.tray_icon tray_icon(notify_queue nq, string key)
         {
             var d = (Dictionary<string, notify_queue.tray_icon>)typeof(notify_queue).GetField("tray_icons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(nq);
