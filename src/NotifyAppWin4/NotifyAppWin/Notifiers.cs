@@ -202,19 +202,23 @@ namespace norbeza
             if(icon_overlay_num < 1)
                 return _ret;
 
-            Bitmap b = _ret.ToBitmap();
-            Graphics g = Graphics.FromImage(b);
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            string s = icon_overlay_num.ToString();
-            Font f = new Font("Segoe UI", 18.0f, FontStyle.Bold);
-            g.DrawString(s, f, new SolidBrush(Color.Blue), new PointF(-2.0f, -5.0f));
-            g.Flush();
-            Bitmap b2 = (Bitmap)b.GetThumbnailImage(64, 64, null, IntPtr.Zero);
-            b2.MakeTransparent();
+            using(_ret)
+            using(Bitmap b = _ret.ToBitmap())
+            using(Graphics g = Graphics.FromImage(b))
+            using(Font f = new Font("Segoe UI", 18.0f, FontStyle.Bold))
+            using(SolidBrush br = new SolidBrush(Color.Blue)) {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                string s = icon_overlay_num.ToString();
+                g.DrawString(s, f, br, new PointF(-2.0f, -5.0f));
+                g.Flush();
+                using(Bitmap b2 = (Bitmap)b.GetThumbnailImage(64, 64, null, IntPtr.Zero)) {
+                    b2.MakeTransparent();
 
-            return Icon.FromHandle(b2.GetHicon());
+                    return Icon.FromHandle(b2.GetHicon());    // its handle stays: the tray icon shows it while the program runs
+                }
+            }
         }
 
         static int one_test(string url, int len) {
