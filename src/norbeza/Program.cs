@@ -498,18 +498,18 @@ namespace norbeza
             foreach(Control c in ctrls)
                 c.SetBounds(c.Left, c.Top, max_x, c.Bottom - c.Top);
 
-            Button ok = new Button();
-            ok.Text = "Cancel";
-            ok.DialogResult = DialogResult.Cancel;
-            ok.SetBounds(max_x - 75, y, 75, 23);
-            ok.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            ctrls.Add(ok);
             Button cancel = new Button();
-            cancel.Text = "OK";
-            cancel.DialogResult = DialogResult.OK;
-            cancel.SetBounds(max_x - 75 - 75 - 5, y, 75, 23);
+            cancel.Text = "Cancel";
+            cancel.DialogResult = DialogResult.Cancel;
+            cancel.SetBounds(max_x - 75, y, 75, 23);
             cancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             ctrls.Add(cancel);
+            Button ok = new Button();
+            ok.Text = "OK";
+            ok.DialogResult = DialogResult.OK;
+            ok.SetBounds(max_x - 75 - 75 - 5, y, 75, 23);
+            ok.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            ctrls.Add(ok);
             y += 23;
 
             form.ClientSize = new Size(20 + max_x, y + 10);
@@ -522,8 +522,8 @@ namespace norbeza
             form.StartPosition = FormStartPosition.CenterScreen;
             form.MinimizeBox = false;
             form.MaximizeBox = false;
-            form.AcceptButton = cancel;
-            form.CancelButton = ok;
+            form.AcceptButton = ok;
+            form.CancelButton = cancel;
 
             DialogResult r = form.ShowDialog();
             if(r == DialogResult.OK) {
