@@ -652,11 +652,10 @@ namespace norbeza
             if(response != null) {
                 // get headers
                 for(int i = 0; i < response.Headers.Count; i++) {
-                    ret[response.Headers.GetKey(i).ToString()] = string.Join(",", response.Headers.GetValues(i));
+                    ret[response.Headers.GetKey(i)] = string.Join(",", response.Headers.GetValues(i));
                 }
                 // http status code
-                string s1 = Convert.ToString(response.StatusCode);
-                ret["Status"] = s1;
+                ret["Status"] = Convert.ToString(response.StatusCode);
                 // get results
                 Stream stream = response.GetResponseStream();
                 ret["Body"] = new StreamReader(stream).ReadToEnd();

@@ -573,7 +573,7 @@ namespace norbeza
             {
                 start_app();
             });
-            mi.Font = new Font(mi.Font.FontFamily, (float)(mi.Font.Size * 1.5f));
+            mi.Font = new Font(mi.Font.FontFamily, mi.Font.Size * 1.5f);
             mi.BackColor = Color.FromArgb(217, 227, 236);   // same as mail app for User aka header line
             m.Items.Add(mi);
 
